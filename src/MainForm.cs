@@ -19,6 +19,7 @@ namespace BrireDor.QuickDBSetup
 	{
 		internal static string _ApplicationTitle = "Quick DB Setup 1.0";
 		private AboutForm _AboutForm;
+		private static string _AliasRegLocation = @"Software\SalesLogix\Aliases";
 		private static string _DataLinkRegLocation = @"Software\SalesLogix\ADOLogin";
 		private Control _LastError;
 		private ProgressBar _ProgressBar;
@@ -563,6 +564,177 @@ namespace BrireDor.QuickDBSetup
 			if (openFileDialog.ShowDialog(this) == DialogResult.OK)
 				this.tbDatabaseFile.Text = openFileDialog.FileName;
 		}
+		//-
+		private void btnGo_Click(object sender, System.EventArgs e)
+		{
+			if (this._LastError != null) this.errorProvider.SetError(this._LastError, string.Empty);
+			this._LastError = null;
+
+			// The data links are Connection1, the current one, to at most Connection10, the oldest.
+			RegistryKey dataLinkKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(_DataLinkRegLocation, true);
+			int dataLinkCount = 0;
+			int dataLinkIndex = 0;
+
+			while (dataLinkKey != null && dataLinkCount < 10)
+			{
+				RegistryKey key = dataLinkKey.OpenSubKey("Connection" + (dataLinkCount + 1));
+				if (key == null) break;
+				dataLinkCount++;
+				if (this.tbDataLinkName.Text.Equals(key.GetValue("Alias"))) dataLinkIndex = dataLinkCount;
+				key.Close();
+			}
+
+			if (this.IsCheckFailed(!File.Exists(this.tbDatabaseFile.Text), this.tbDatabaseFile, "The database file does not exist.")
+				|| this.IsCheckFailed(this.tbDatabaseName.Text.Length == 0, this.tbDatabaseName, "Enter the database name.")
+				|| this.cbCreateServerAlias.Checked && (this.IsCheckFailed(this.tbAliasName.Text.Length == 0, this.tbAliasName, "Enter the server alias name.")
+					|| this.IsCheckFailed(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(_AliasRegLocation + @"\" + this.tbAliasName.Text) != null && !this.cbOverwriteServerAlias.Checked, this.tbAliasName, "The server alias already exists."))
+				|| this.cbCreateDataLink.Checked && (this.IsCheckFailed(this.tbDataLinkName.Text.Length == 0, this.tbDataLinkName, "Enter the data link name.")
+					|| this.IsCheckFailed(dataLinkIndex > 0 && !this.cbOverwriteDataLink.Checked, this.tbDataLinkName, "The data link already exists.")
+					|| this.IsCheckFailed(dataLinkIndex == 0 && dataLinkCount == 10 && !this.cbOverwriteOldestDataLink.Checked, this.tbDataLinkName, "10 data links already exist.")))
+				return;
+
+			this._ProgressBar.Value = 0;
+			SQLServer server = new SQLServer();
+
+			try
+			{
+				this.SetStatus("Connecting...");
+				server.LoginSecure = true;
+				server.Connect("(local)");
+
+				if (this.IsCheckFailed(this.FindDatabase(server) != null && !this.cbOverwriteDatabase.Checked, this.tbDatabaseName, "The database already exists.")) return;
+
+				if (this.FindDatabase(server) != null)
+				{
+					this.SetStatus("Dropping the database...");
+					server.KillDatabase(this.tbDatabaseName.Text);
+				}
+
+				string dataFile = server.Registry.SQLDataRoot + @"\Data\" + this.tbDatabaseName.Text;
+
+				if (string.Compare(Path.GetExtension(this.tbDatabaseFile.Text), ".bak", true) == 0)
+				{
+					this.SetStatus("Restoring...");
+					Restore restore = new Restore();
+					restore.Action = SQLDMO_RESTORE_TYPE.SQLDMORestore_Database;
+					restore.Database = this.tbDatabaseName.Text;
+					restore.Files = this.tbDatabaseFile.Text;
+
+					// Each file of the backup goes into the server's data folder, named after the
+					// database: the data file as .mdf and the log as _log.ldf.
+					QueryResults fileList = restore.ReadFileList(server);
+					string relocateFiles = string.Empty;
+
+					for (int row = 1; row <= fileList.Rows; row++)
+					{
+						relocateFiles += (row > 1 ? "," : "") + "[" + fileList.GetColumnString(row, 1) + "],[" + dataFile + (fileList.GetColumnString(row, 3) == "L" ? "_log.ldf" : ".mdf") + "]";
+					}
+
+					restore.RelocateFiles = relocateFiles;
+					restore.PercentComplete += new RestoreSink_PercentCompleteEventHandler(this.Go_Progress);
+					restore.SQLRestore(server);
+				}
+				else
+				{
+					this.CopyFileWithProgress(this.tbDatabaseFile.Text, dataFile + ".mdf");
+					this.SetStatus("Attaching...");
+					server.AttachDBWithSingleFile(this.tbDatabaseName.Text, dataFile + ".mdf");
+				}
+
+				if (this.cbBlankPassword.Checked)
+				{
+					this.SetStatus("Blanking the admin password...");
+					this.FindDatabase(server).ExecuteImmediate("UPDATE sysdba.USERSECURITY SET PASSWORD = '' WHERE USERID = 'ADMIN'");
+				}
+
+				if (this.cbCreateServerAlias.Checked)
+				{
+					this.SetStatus("Creating the server alias...");
+					RegistryKey aliasKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(_AliasRegLocation + @"\" + this.tbAliasName.Text);
+					aliasKey.SetValue("Provider", "SQLOLEDB.1");
+					aliasKey.SetValue("Data Source", Environment.MachineName);
+					aliasKey.SetValue("Initial Catalog", this.tbDatabaseName.Text);
+					aliasKey.SetValue("User ID", "sysdba");
+					aliasKey.SetValue("Password", this.tbSysdbaPassword.Text);
+					aliasKey.Close();
+
+					// The server reads its aliases when it starts, so a running one is restarted.
+					ServiceController service = new ServiceController(_SLXServerServiceName);
+
+					if (service.Status == ServiceControllerStatus.Running)
+					{
+						this.SetStatus("Restarting the server...");
+						service.Stop();
+						service.WaitForStatus(ServiceControllerStatus.Stopped);
+						service.Start();
+						service.WaitForStatus(ServiceControllerStatus.Running);
+					}
+				}
+
+				if (this.cbCreateDataLink.Checked)
+				{
+					this.SetStatus("Creating the data link...");
+					if (dataLinkKey == null) dataLinkKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(_DataLinkRegLocation);
+
+					// A data link of that name is replaced in its place; a new one goes after the
+					// last, or over the oldest when 10 exist.
+					int index = dataLinkIndex > 0 ? dataLinkIndex : Math.Min(dataLinkCount + 1, 10);
+
+					// To make it current, the data links before its place move down one, which
+					// leaves index at 1.
+					for (; this.cbMakeCurrent.Checked && index > 1; index--)
+					{
+						RegistryKey key = dataLinkKey.OpenSubKey("Connection" + (index - 1));
+						SortedList values = new SortedList();
+						foreach (string valueName in key.GetValueNames()) values[valueName] = key.GetValue(valueName);
+						key.Close();
+						this.WriteDataLinkDetails(dataLinkKey, index, values);
+					}
+
+					SortedList details = new SortedList();
+					details["Alias"] = this.tbDataLinkName.Text;
+					details["Provider"] = "SLXOLEDB.1";
+					details["Data Source"] = Environment.MachineName;
+					details["Initial Catalog"] = this.tbAliasName.Text;
+					this.WriteDataLinkDetails(dataLinkKey, index, details);
+					dataLinkKey.Close();
+				}
+
+				this.SetStatus("Done");
+			}
+			catch (Exception ex)
+			{
+				this.SetStatus("Go failed");
+				MessageBox.Show(this, ex.Message, MainForm._ApplicationTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+			finally
+			{
+				server.DisConnect();
+			}
+		}
+		//-
+		private bool IsCheckFailed(bool IsFailed, Control Control, string Message)
+		{
+			if (IsFailed)
+			{
+				this.errorProvider.SetError(Control, Message);
+				Control.Focus();
+				this._LastError = Control;
+				this.SetStatus("Ready");
+			}
+
+			return IsFailed;
+		}
+		//-
+		private Database FindDatabase(SQLServer Server)
+		{
+			foreach (Database database in Server.Databases)
+			{
+				if (string.Compare(database.Name, this.tbDatabaseName.Text, true) == 0) return database;
+			}
+
+			return null;
+		}
         //------------------------------------------------------------------------
 		private void WriteDataLinkDetails(RegistryKey DataLinkKey, int Index, SortedList Values)
 		{
@@ -606,9 +778,8 @@ namespace BrireDor.QuickDBSetup
 				// Sized so the file is read in about ten chunks, giving roughly ten progress
 				// steps; the +1 keeps the buffer non-empty for a zero-length file. Example: a
 				// 1,000,005-byte file gives a 100,001-byte buffer and 10 full reads. The cast
-				// applies to limit before dividing, so a file over 2 GB truncates the length
-				// first.
-				int bufferSize = (int)limit / 10 + 1;
+				// comes after dividing, so a file over 2 GB still gives the right size.
+				int bufferSize = (int)(limit / 10 + 1);
 				byte[] buffer = new byte[bufferSize];
 
 				// Loops until the source position reaches the length read at open; a read
