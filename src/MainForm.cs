@@ -602,9 +602,10 @@ namespace BrireDor.QuickDBSetup
 				server.LoginSecure = true;
 				server.Connect("(local)");
 
-				if (this.IsCheckFailed(this.FindDatabase(server) != null && !this.cbOverwriteDatabase.Checked, this.tbDatabaseName, "The database already exists.")) return;
+				bool isExisting = this.FindDatabase(server) != null;
+				if (this.IsCheckFailed(isExisting && !this.cbOverwriteDatabase.Checked, this.tbDatabaseName, "The database already exists.")) return;
 
-				if (this.FindDatabase(server) != null)
+				if (isExisting)
 				{
 					this.SetStatus("Dropping the database...");
 					server.KillDatabase(this.tbDatabaseName.Text);
