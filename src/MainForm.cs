@@ -773,7 +773,7 @@ namespace BrireDor.QuickDBSetup
 			Application.DoEvents();
 
 			using (FileStream source = new FileStream(SourceFile, FileMode.Open, FileAccess.Read))
-			using (FileStream destination = new FileStream(DestinationFile, FileMode.OpenOrCreate, FileAccess.Write))
+			using (FileStream destination = new FileStream(DestinationFile, FileMode.Create, FileAccess.Write))
 			{
 				long limit = source.Length;
 				// Sized so the file is read in about ten chunks, giving roughly ten progress

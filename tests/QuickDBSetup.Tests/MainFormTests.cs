@@ -139,6 +139,8 @@ namespace BrireDor.QuickDBSetup.Tests
 		public void GoAttachesADataFile()
 		{
 			this.Find<CheckBox>("cbCreateServerAlias").Checked = false;
+			Directory.CreateDirectory(Path.Combine(root, "Data"));
+			File.WriteAllText(Path.Combine(root, "Data", "Sales.mdf"), "a longer file left there");
 
 			this.Go(DataFile("data"), "Sales");
 			Assert.Equal("data", File.ReadAllText(Path.Combine(root, "Data", "Sales.mdf")));
