@@ -455,9 +455,9 @@ namespace BrireDor.QuickDBSetup
 					// are deleted and the control keeps its default for this run.
 					if (dataRows.Length == 1)
 					{
-						// Column 1 is read as the stored value; a DBNull there makes the cast
+						// The Value column holds the stored value; a DBNull there makes the cast
 						// fail.
-						string str = (string)dataRows[0][1];
+						string value = (string)dataRows[0]["Value"];
 
 						if (control is System.Windows.Forms.CheckBox)
 						{
@@ -465,7 +465,7 @@ namespace BrireDor.QuickDBSetup
 							// check box keeps its default.
 							try
 							{
-								((System.Windows.Forms.CheckBox)control).Checked = Boolean.Parse(str);
+								((System.Windows.Forms.CheckBox)control).Checked = Boolean.Parse(value);
 							}
 							catch (System.FormatException)
 							{
@@ -473,7 +473,7 @@ namespace BrireDor.QuickDBSetup
 						}
 						else
 						{
-							control.Text = str;
+							control.Text = value;
 						}
 					}
 					else
