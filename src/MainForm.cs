@@ -527,22 +527,22 @@ namespace BrireDor.QuickDBSetup
 		//-
 		private void btnBrowse_Click(object sender, System.EventArgs e)
 		{
-			string str = this.tbDatabaseFile.Text;
+			string path = this.tbDatabaseFile.Text;
 
 			// Path characters that are invalid would make the File and Directory checks throw, so
 			// the dialog starts blank instead.
-			if (str.IndexOfAny(Path.InvalidPathChars) >= 0)
+			if (path.IndexOfAny(Path.InvalidPathChars) >= 0)
 				openFileDialog.FileName = string.Empty;
 			else
 				while (true)
-					if (File.Exists(str))
+					if (File.Exists(path))
 					{
-						openFileDialog.FileName = str;
+						openFileDialog.FileName = path;
 						break;
 					}
-					else if (Directory.Exists(str))
+					else if (Directory.Exists(path))
 					{
-						openFileDialog.InitialDirectory = str;
+						openFileDialog.InitialDirectory = path;
 						break;
 					}
 					else
@@ -550,7 +550,7 @@ namespace BrireDor.QuickDBSetup
 						// Strips one trailing path segment per pass until an existing file or
 						// folder is found; stops once the last backslash is before index 2, such
 						// as "C:\x".
-						int i = str.LastIndexOf('\\');
+						int i = path.LastIndexOf('\\');
 
 						if (i < 2)
 						{
@@ -558,7 +558,7 @@ namespace BrireDor.QuickDBSetup
 							break;
 						}
 						else
-							str = str.Substring(0, i);
+							path = path.Substring(0, i);
 					}
 
 			if (openFileDialog.ShowDialog(this) == DialogResult.OK)
@@ -759,9 +759,9 @@ namespace BrireDor.QuickDBSetup
 		}
 
         //------------------------------------------------------------------------
-		private void Go_Progress(string str, int i)
+		private void Go_Progress(string Message, int Percent)
 		{
-			this._ProgressBar.Value = i;
+			this._ProgressBar.Value = Percent;
 			// DoEvents lets the progress bar repaint while the long work runs on the UI thread.
 			Application.DoEvents();
 		}
